@@ -85,22 +85,22 @@ namespace PriroMex
         private class PinYinDataItem
         {
             [DataMember(Name = "A")]
-            public string A { get; set; }
+            public string Character { get; set; }
             [DataMember(Name = "B")]
-            public List<string> B { get; set; }
+            public List<string> Pinyins { get; set; }
             [DataMember(Name = "C")]
-            public int C { get; set; }
+            public int Strokes { get; set; }
             [DataMember(Name = "D")]
-            public int D { get; set; }
+            public int Frequency { get; set; }
         }
 
         [DataContract]
         private class WordDataItem
         {
             [DataMember(Name = "A")]
-            public string A { get; set; }
+            public string PhraseText { get; set; }
             [DataMember(Name = "B")]
-            public List<string> B { get; set; }
+            public List<string> Pinyins { get; set; }
         }
 
         // 泛用的 JSON 序列化与反序列化方法
@@ -183,16 +183,16 @@ namespace PriroMex
                 int id = 1;
                 foreach (var item in jsonData)
                 {
-                    foreach(var pinyin in item.B)
+                    foreach(var pinyin in item.Pinyins)
                     {
                         // 处理 PinYinData
                         _pinYinDataList.Add(new PinYinData
                         {
                             ID = id++,
-                            Character = item.A,
+                            Character = item.Character,
                             Pinyin = pinyin,
-                            Strokes = item.C,
-                            Frequency = item.D * 10 //设置频率权重
+                            Strokes = item.Strokes,
+                            Frequency = item.Frequency * 10 //设置频率权重
                         });
                     }
 
@@ -217,17 +217,17 @@ namespace PriroMex
                     _phrasesList.Add(new Phrase
                     {
                         ID = phraseId,
-                        PhraseText = item.A,
+                        PhraseText = item.PhraseText,
                         Frequency = 0
                     });
 
                     // 处理 PhraseCharacter
-                    for (int i = 0; i < item.A.Length; i++)
+                    for (int i = 0; i < item.PhraseText.Length; i++)
                     {
-                        string character = item.A[i].ToString();
-                        // When B has fewer entries than A has characters, the missing readings are
-                        // stored as empty strings.
-                        string pinyin = i < item.B.Count ? item.B[i] : "";
+                        string character = item.PhraseText[i].ToString();
+                        // When Pinyins has fewer entries than the phrase has characters, the missing
+                        // readings are stored as empty strings.
+                        string pinyin = i < item.Pinyins.Count ? item.Pinyins[i] : "";
                         _phraseCharactersList.Add(new PhraseCharacter
                         {
                             PhraseID = phraseId,
