@@ -177,7 +177,7 @@ namespace PriroMex
             try
             {
                 // 读取资源内容（UTF-8 编码）
-                var jsonData = DeserializeJson<List<PinYinDataItem>>((System.Text.Encoding.UTF8.GetString(Resources.PinYinData)));
+                var jsonData = DeserializeJson<List<PinYinDataItem>>(Encoding.UTF8.GetString(Resources.PinYinData));
 
                 // 遍历反序列化后的数据并处理
                 int id = 1;
@@ -208,7 +208,7 @@ namespace PriroMex
         {
             try
             {
-                var jsonData = DeserializeJson<List<WordDataItem>>(System.Text.Encoding.UTF8.GetString(Resources.Word));
+                var jsonData = DeserializeJson<List<WordDataItem>>(Encoding.UTF8.GetString(Resources.Word));
 
                 int phraseId = 1;
                 foreach (var item in jsonData)
@@ -343,13 +343,12 @@ namespace PriroMex
             // Pages are 1-based. Page 3 with size 9 skips 18. Skip treats a negative count as
             // zero, so page 0 returns the first page.
             int skipCount = (pageNumber - 1) * pageSize;
-            var query = queryResult.OrderByDescending(item => item.Frequency)
+            return queryResult.OrderByDescending(item => item.Frequency)
                 .ThenBy(item => item.Strokes)
                 .Select(item => item.Character).Distinct()
                 .Skip(skipCount)
-                .Take(pageSize);
-            resultList = query.ToList();
-            return resultList;
+                .Take(pageSize)
+                .ToList();
         }
 
         public static List<string> FindCharactersByPinyinCCH(string pinyin, int pageNumber, int pageSize, out int totalCount)
@@ -379,24 +378,21 @@ namespace PriroMex
             }
 
             int skipCount = (pageNumber - 1) * pageSize;
-            var query = queryResult.OrderByDescending(item => item.Frequency)
+            return queryResult.OrderByDescending(item => item.Frequency)
                 .ThenBy(item => item.Strokes)
                 .Select(item => item.Character).Distinct()
                 .Skip(skipCount)
-                .Take(pageSize);
-            resultList = query.ToList();
-            return resultList;
+                .Take(pageSize)
+                .ToList();
         }
 
         public static List<string> FindTop24CharactersByFrequency()
         {
-            List<string> resultList = new List<string>();
-            var query = _pinYinDataList.OrderByDescending(item => item.Frequency)
+            return _pinYinDataList.OrderByDescending(item => item.Frequency)
                 .ThenBy(item => item.Strokes)
                 .Select(item => item.Character).Distinct()
-                .Take(24);
-            resultList = query.ToList();
-            return resultList;
+                .Take(24)
+                .ToList();
         }
 
         public static void IncreaseCharacterFrequency(string character)
@@ -489,14 +485,13 @@ namespace PriroMex
 
             try
             {
-                var phraseIds = _phraseCharactersList
+                resultList = _phraseCharactersList
                     .Where(pc => pc.CharacterIndex == 0 && pc.Character == firstCharacter)
                     .Join(_phrasesList, pc => pc.PhraseID, phrase => phrase.ID, (pc, phrase) => new { pc, phrase })
                     .OrderByDescending(e => e.phrase.Frequency)                    
                     .Select(e => e.phrase.PhraseText)
                     .Take(10)
-                    .ToList();                
-                resultList = phraseIds.ToList();
+                    .ToList();
             }
             catch (Exception ex)
             {
